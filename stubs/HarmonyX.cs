@@ -1,0 +1,12 @@
+// Stand-in for the one HarmonyX call that the plugin makes and Lib.Harmony lacks: Harmony.UnpatchSelf.
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        /// <summary>Removes only the patches made under this instance's id.</summary>
+        public static void UnpatchSelf(this Harmony harmony)
+        {
+            harmony.UnpatchAll(harmony.Id);
+        }
+    }
+}
