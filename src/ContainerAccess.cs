@@ -72,8 +72,7 @@ namespace ValheimCraftFromContainers
             if (_fPlacementGhost == null)
                 _fPlacementGhost = AccessTools.Field(typeof(Player), "m_placementGhost");
 
-            var ghost = _fPlacementGhost?.GetValue(player) as GameObject;
-            return ghost;
+            return _fPlacementGhost?.GetValue(player) as GameObject;
         }
 
         /// <summary>The point build range is measured from: the active ghost, else the player.</summary>

@@ -269,7 +269,7 @@ namespace ValheimCraftFromContainers
                 return;
 
             var station = __instance.GetCurrentCraftingStation();
-            var inv = ((Humanoid)__instance).GetInventory();
+            var inv = __instance.GetInventory();
 
             // Shortfall per requirement against the inventory before vanilla consumes it.
             var pending = new List<Pending>();
