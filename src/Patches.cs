@@ -140,21 +140,21 @@ namespace ValheimCraftFromContainers
         {
             var station = player.GetCurrentCraftingStation();
 
-            foreach (var rr in recipe.m_resources)
+            foreach (var req in recipe.m_resources)
             {
-                if (!IsRequiredForStation(station, rr))
+                if (!IsRequiredForStation(station, req))
                     continue;
 
                 // The need scales with the craft count; for example, 4 per craft times amount 3
                 // needs 12 of a single quality.
-                var needQ = rr.GetAmount(qualityLevel) * amount;
-                if (needQ <= 0)
+                var need = req.GetAmount(qualityLevel) * amount;
+                if (need <= 0)
                     continue;
 
-                var resName = rr.m_resItem.m_itemData.m_shared.m_name;
+                var resName = req.m_resItem.m_itemData.m_shared.m_name;
 
                 // Best total over single qualities 1..max.
-                if (ContainerAccess.MaxByQuality(player, containers, resName, rr.m_resItem.m_itemData.m_shared.m_maxQuality) < needQ)
+                if (ContainerAccess.MaxByQuality(player, containers, resName, req.m_resItem.m_itemData.m_shared.m_maxQuality) < need)
                     return false;
             }
 
@@ -172,18 +172,18 @@ namespace ValheimCraftFromContainers
             {
                 case Player.RequirementMode.CanBuild:
                 {
-                    var normalContainers = ContainerAccess.Find(__instance);
-                    if (normalContainers.Count == 0)
+                    var containers = ContainerAccess.Find(__instance);
+                    if (containers.Count == 0)
                         return;
-                    __result = PieceSatisfiedByContainers(__instance, piece, mode, normalContainers);
+                    __result = PieceSatisfiedByContainers(__instance, piece, mode, containers);
                     return;
                 }
                 case Player.RequirementMode.CanAlmostBuild:
                 {
-                    var extraContainers = ContainerAccess.Find(__instance);
-                    if (extraContainers.Count == 0)
+                    var containers = ContainerAccess.Find(__instance);
+                    if (containers.Count == 0)
                         return;
-                    __result = PieceSatisfiedByContainers(__instance, piece, mode, extraContainers);
+                    __result = PieceSatisfiedByContainers(__instance, piece, mode, containers);
                     return;
                 }
             }
@@ -220,12 +220,12 @@ namespace ValheimCraftFromContainers
             if (ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()))
                 return true;
 
-            foreach (var rr in piece.m_resources)
+            foreach (var req in piece.m_resources)
             {
                 // Null items and zero amounts are skipped, so they never block building.
-                if (rr.m_resItem == null || rr.m_amount <= 0) continue;
+                if (req.m_resItem == null || req.m_amount <= 0) continue;
 
-                var resName = rr.m_resItem.m_itemData.m_shared.m_name;
+                var resName = req.m_resItem.m_itemData.m_shared.m_name;
                 if (mode == Player.RequirementMode.CanAlmostBuild)
                 {
                     // 每种材料至少有一个即可。
@@ -233,7 +233,7 @@ namespace ValheimCraftFromContainers
                 }
                 else
                 {
-                    if (ContainerAccess.CountCombined(player, containers, resName, -1) < rr.m_amount) return false;
+                    if (ContainerAccess.CountCombined(player, containers, resName, -1) < req.m_amount) return false;
                 }
             }
             return true;
@@ -365,15 +365,15 @@ namespace ValheimCraftFromContainers
         {
             if (piece == null || piece.m_craftingStation == null)
                 return;
-            var patchPlayer = Player.m_localPlayer;
-            if (!Ready(patchPlayer))
+            var player = Player.m_localPlayer;
+            if (!Ready(player))
                 return;
             var stationName = piece.m_craftingStation.m_name;
             // If the station already covers the player, vanilla already lit the row.
-            if (CraftingStation.HaveBuildStationInRange(stationName, patchPlayer.transform.position) != null)
+            if (CraftingStation.HaveBuildStationInRange(stationName, player.transform.position) != null)
                 return;
-            var aim = ContainerAccess.GetBuildPoint(patchPlayer);
-            if ((aim - patchPlayer.transform.position).sqrMagnitude <= 0.0001f)
+            var aim = ContainerAccess.GetBuildPoint(player);
+            if ((aim - player.transform.position).sqrMagnitude <= 0.0001f)
                 return;
             var aimStation = CraftingStation.HaveBuildStationInRange(stationName, aim);
             if (aimStation == null)
@@ -384,11 +384,11 @@ namespace ValheimCraftFromContainers
             if (reqs == null || reqs.Length <= piece.m_resources.Length)
                 return;
 
-            var extra = reqs[piece.m_resources.Length];
-            if (extra == null)
+            var stationRow = reqs[piece.m_resources.Length];
+            if (stationRow == null)
                 return;
 
-            var iconTf = extra.transform.Find("res_icon");
+            var iconTf = stationRow.transform.Find("res_icon");
             if (iconTf != null)
             {
                 var img = iconTf.GetComponent<Image>();
@@ -396,7 +396,7 @@ namespace ValheimCraftFromContainers
                     img.color = Color.white;
             }
 
-            var amountTf = extra.transform.Find("res_amount");
+            var amountTf = stationRow.transform.Find("res_amount");
             if (amountTf != null)
             {
                 var txt = amountTf.GetComponent<TMP_Text>();
